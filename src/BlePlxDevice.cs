@@ -48,7 +48,7 @@ public class BlePlxDevice : IDisposable {
 			}
 			if( !DeviceIsDummy ) {
 				if( _deviceComm == null ) {
-					_deviceComm = new BleComm( deviceId: DeviceId, logName: "BlePlx", logPath: this.LogFolderPath, maxLogEntries: 10000 );
+					_deviceComm = new BleComm( deviceId: DeviceId, deviceName: "BlePlx", logFilePath: this.LogFolderPath, maxLogEntries: 10000 );
 				}
 				DeviceErrorId error = AsyncHelper.RunSync( () => _deviceComm.ConnectAsync( cancelToken ) );
 				if( error != DeviceErrorId.NoError ) {
@@ -116,7 +116,7 @@ public class BlePlxDevice : IDisposable {
 			_numDataPackets = 0;
 			_numInvalidSpO2Packets = 0;
 			_numInvalidHrPackets = 0;
-			_lastDataPacketTicksUtc = 0;
+			_firstDataPacketTicksUtc = _lastDataPacketTicksUtc = DateTime.UtcNow.Ticks;
 		}
 		_dataAction = dataAction;
 

@@ -53,9 +53,9 @@ public class FileLogger {
 			}
 
 			if( this.MaxEntries.HasValue ) {
-				// This triggers on the entry after MaxEntries. With 10000, a file reaches 10001
+				// This triggers on the entry after MaxEntries. With 10000, a file reaches 10000
 				// lines and then restarts empty.
-				if( this.NumEntries > this.MaxEntries.Value ) {
+				if( this.NumEntries >= this.MaxEntries.Value ) {
 					this.Truncate();
 				}
 			}

@@ -293,7 +293,11 @@ namespace PulseOxBLE.Ascent.Device.Comm.BluetoothLE
 
         private void Dispose(bool disposing)
         {
-            // Nothing user-mode to clean up 
+            // The log that ConnectAsync opened is flushed and closed.
+            if (disposing)
+            {
+                _commLog?.Close();
+            }
         }
 
         private async Task<DeviceErrorId> GetServiceCharacteristicsAsync(GattDeviceService service)

@@ -1,0 +1,46 @@
+using System.IO;
+using Xunit;
+
+namespace PulseOxBLE.Ascent.Device.Tests {
+
+public class LoggingTests {
+	[Fact]
+	public void SFloatDecodesMantissaExponentAndSpecialValues() {
+		Assert.Equal( 98.0, SFloat.ToDouble( 0xF3D4 ), 9 );
+		Assert.Equal( -5.0, SFloat.ToDouble( 0x0FFB ) );
+		Assert.Equal( double.PositiveInfinity, SFloat.ToDouble( 0x07FE ) );
+		Assert.Equal( double.NegativeInfinity, SFloat.ToDouble( 0x0802 ) );
+		Assert.True( double.IsNaN( SFloat.ToDouble( 0x07FF ) ) );
+		Assert.True( double.IsNaN( SFloat.ToDouble( 0x0800 ) ) );
+	}
+
+	[Fact]
+	public void FileLoggerKeepsOneBackupAndAtMostMaxEntries() {
+		string folder = Oximeter.LogFolder();
+		FileLogger log = new FileLogger { MaxEntries = 3 };
+		log.Open( folder, "Test" );
+		log.LogEntry( "old" );
+		log.Close();
+
+		log.Open( folder, "Test" );
+		Assert.Equal( 0, new FileInfo( Path.Combine( folder, "Test.log" ) ).Length );
+		for( int i = 1; i <= 4; ++i ) {
+			log.LogEntry( i.ToString() );
+		}
+		log.Close();
+		Assert.Equal( new[] { "old" }, File.ReadAllLines( Path.Combine( folder, "Test1.log" ) ) );
+		Assert.Equal( new[] { "4" }, File.ReadAllLines( Path.Combine( folder, "Test.log" ) ) );
+	}
+
+	[Fact]
+	public void FileLoggerInAMissingFolderStaysClosed() {
+		string folder = Path.Combine( Oximeter.LogFolder(), "missing" );
+		FileLogger log = new FileLogger();
+		log.Open( folder, "Test" );
+		log.LogEntry( "lost" );
+		log.Close();
+		Assert.False( log.IsOpen );
+		Assert.False( Directory.Exists( folder ) );
+	}
+} // class
+} // namespace
