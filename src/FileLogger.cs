@@ -15,6 +15,8 @@ public class FileLogger {
 
 	public void Open( string folderPath, string logName ) {
 		lock( this._lockObj ) {
+			// A log that is still open is closed first, so its file can become the backup.
+			this.Close();
 			// For logName "BlePlx": the old "BlePlx1.log" is deleted, "BlePlx.log" becomes
 			// "BlePlx1.log", and a new "BlePlx.log" is started.
 			string bakFilePath = Path.Combine( folderPath, logName + "1.log" );
@@ -30,7 +32,7 @@ public class FileLogger {
 					File.Move( this.LogFilePath, bakFilePath );
 				}
 				_writer = new StreamWriter( this.LogFilePath, false );
-			} catch( IOException ) { // eg. Directory not found
+			} catch( Exception ex ) when( ex is IOException || ex is UnauthorizedAccessException ) { // eg. Directory not found or not writable
 				// While closed, every write, flush and truncate does nothing.
 				this.IsOpen = false;
 			}

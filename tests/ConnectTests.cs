@@ -24,14 +24,23 @@ public class ConnectTests {
 	}
 
 	[Fact]
-	public async Task ReadCharacteristicReturnsDataOrTheUnsupportedPart() {
+	public async Task ReadCharacteristicReturnsDataOrTheUnsupportedPartAndTheLinkIsReleased() {
+		string folder = Oximeter.LogFolder();
 		Oximeter.Create( "Read" );
-		using( BleComm comm = new BleComm( "Read", "Read", Oximeter.LogFolder(), null ) ) {
+		using( BleComm comm = new BleComm( "Read", "Read", folder, null ) ) {
 			Assert.Equal( DeviceErrorId.NoError, await comm.ConnectAsync( CancellationToken.None ) );
 			Assert.Equal( Oximeter.Name, ( await comm.ReadCharacteristicAsync( BleIds.GenericAccessServiceId, BleIds.DeviceNameCharacteristicId ) ).Data );
 			Assert.Equal( DeviceErrorId.UnsupportedService, ( await comm.ReadCharacteristicAsync( Guid.NewGuid(), BleIds.DeviceNameCharacteristicId ) ).Error );
 			Assert.Equal( DeviceErrorId.UnsupportedCharacteristic, ( await comm.ReadCharacteristicAsync( BleIds.GenericAccessServiceId, BleIds.PulseOxMeasurementCharacteristicId ) ).Error );
+
+			// With a notification on, the disconnect ends at once, not after the lock's 10 s timeout.
+			Assert.Equal( DeviceErrorId.NoError, await comm.SetupNotificationAsync( BleIds.PulseOxServiceId, BleIds.PulseOxMeasurementCharacteristicId, packet => { } ) );
+			Task disconnect = comm.DisconnectAsync();
+			Assert.Same( disconnect, await Task.WhenAny( disconnect, Task.Delay( 5000 ) ) );
+			// Left connected, the link is released by Dispose.
+			Assert.Equal( DeviceErrorId.NoError, await comm.ConnectAsync( CancellationToken.None ) );
 		}
+		Assert.EndsWith( "Disconnected from device.", File.ReadAllText( Path.Combine( folder, "ReadComm.log" ) ).TrimEnd() );
 	}
 
 	[Fact]

@@ -33,14 +33,18 @@ public class LoggingTests {
 	}
 
 	[Fact]
-	public void FileLoggerInAMissingFolderStaysClosed() {
-		string folder = Path.Combine( Oximeter.LogFolder(), "missing" );
-		FileLogger log = new FileLogger();
-		log.Open( folder, "Test" );
-		log.LogEntry( "lost" );
-		log.Close();
-		Assert.False( log.IsOpen );
-		Assert.False( Directory.Exists( folder ) );
+	public void FileLoggerThatCannotWriteStaysClosed() {
+		// A missing folder throws IOException. A log file name that a folder holds denies access.
+		string folder = Oximeter.LogFolder();
+		Directory.CreateDirectory( Path.Combine( folder, "Taken.log" ) );
+		foreach( (string folderPath, string logName) place in new[] { ( Path.Combine( folder, "missing" ), "Test" ), ( folder, "Taken" ) } ) {
+			FileLogger log = new FileLogger();
+			log.Open( place.folderPath, place.logName );
+			log.LogEntry( "lost" );
+			log.Close();
+			Assert.False( log.IsOpen );
+		}
+		Assert.False( Directory.Exists( Path.Combine( folder, "missing" ) ) );
 	}
 } // class
 } // namespace

@@ -57,6 +57,12 @@ namespace PulseOxBLE.Ascent.Device.Comm.BluetoothLE
                     _commLog.Open(_logFilePath, $"{DeviceName}Comm");
                 }
 
+                // A connect while connected first releases the old device.
+                if (_device != null)
+                {
+                    await DoDisconnectAsync();
+                }
+
                 return await DoConnectAsync(cancelToken);
             }
             catch (OperationCanceledException)
@@ -293,9 +299,14 @@ namespace PulseOxBLE.Ascent.Device.Comm.BluetoothLE
 
         private void Dispose(bool disposing)
         {
-            // The log that ConnectAsync opened is flushed and closed.
+            // A link still held is released, then the log that ConnectAsync opened is flushed and
+            // closed.
             if (disposing)
             {
+                if (IsConnected)
+                {
+                    AsyncHelper.RunSync(() => DisconnectAsync());
+                }
                 _commLog?.Close();
             }
         }
@@ -457,18 +468,20 @@ namespace PulseOxBLE.Ascent.Device.Comm.BluetoothLE
 
         private async Task DoDisconnectAsync()
         {
-            // IsConnected becomes false as soon as this is null.
-            _device?.Dispose();
-            _device = null;
-
+            // Notifications are turned off while the device is still held, so a live link resets
+            // each descriptor. A copy is walked because turning one off removes its entry.
             if (_notifyCharacteristics != null)
             {
-                foreach(var entry in _notifyCharacteristics)
+                foreach(var entry in new Dictionary<Guid, Tuple<Guid, Action<byte[]>>>(_notifyCharacteristics))
                 {
-                    await SetupNotificationAsync(entry.Value.Item1, entry.Key, null);
+                    await DoSetupNotificationAsync(entry.Value.Item1, entry.Key, null);
                 }
                 _notifyCharacteristics = null;
             }
+
+            // IsConnected becomes false as soon as this is null.
+            _device?.Dispose();
+            _device = null;
 
             // The next connect rebuilds services and characteristics from an uncached query.
             _deviceCharacteristics = null;
