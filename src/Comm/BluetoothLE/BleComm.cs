@@ -155,22 +155,15 @@ namespace PulseOxBLE.Ascent.Device.Comm.BluetoothLE
             try
             {
                 BleReadCharacteristicResult result = new BleReadCharacteristicResult();
-                // This is the same object as result, so setting its Error sets result.Error, which
-                // the check below reads.
-                BleReadCharacteristicResult checkDeviceConnectionResult = result;
                 // The token is None, so a reconnect started by a read cannot be cancelled.
-                DeviceErrorId checkDeviceConnectError = await CheckDeviceConnectionAsync(CancellationToken.None);
-                checkDeviceConnectionResult.Error = checkDeviceConnectError;
+                result.Error = await CheckDeviceConnectionAsync(CancellationToken.None);
 
                 if (result.Error != DeviceErrorId.NoError)
                 {
                     return result;
                 }
 
-                // This also aliases result, so the validation error lands on the returned object.
-                BleReadCharacteristicResult validateResult = result;
-                DeviceErrorId validateError = await ValidateCharacteristicAsync(serviceId, characteristicId);
-                validateResult.Error = validateError;
+                result.Error = await ValidateCharacteristicAsync(serviceId, characteristicId);
 
                 if (result.Error != DeviceErrorId.NoError)
                 {
