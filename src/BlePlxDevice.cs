@@ -176,7 +176,7 @@ public class BlePlxDevice : IDisposable {
 				// counted so far. With a first packet at 0 s, 5 counted and one arriving at 10 s:
 				// 10 - 5 = 5, three are filled (6-8), a lag of 2 is tolerated, and this packet
 				// becomes 9.
-				int numMissedPackets = (int)( ( utcTicks - _firstDataPacketTicksUtc ) / 10000000 ) - _numDataPackets;
+				int numMissedPackets = (int)( ( utcTicks - _firstDataPacketTicksUtc ) / TimeSpan.TicksPerSecond ) - _numDataPackets;
 				int numInvalidPackets = 0;
 				while( numMissedPackets > 2 ) {
 					InvokeDataAction( ++_numDataPackets, _lastHr, _lastSpO2 );
@@ -238,10 +238,10 @@ public class BlePlxDevice : IDisposable {
 				_lastHr = Math.Min( 85, Math.Max( 75, _lastHr + _rand.Next( -1, +2 ) ) );
 				_lastSpO2 = Math.Min( 99, Math.Max( 94, _lastSpO2 + _rand.Next( -1, +2 ) ) );
 				_dataAction?.Invoke( arg1: ++_numDataPackets, arg2: _lastHr, arg3: _lastSpO2, arg4: 0 );
-			} else if( ( ( DateTime.UtcNow.Ticks - _lastDataPacketTicksUtc ) / 10000000 ) >= 10 ) {
+			} else if( ( ( DateTime.UtcNow.Ticks - _lastDataPacketTicksUtc ) / TimeSpan.TicksPerSecond ) >= 10 ) {
 				// Moving the mark forward by 10 s makes the next trigger need another 10 silent
 				// seconds.
-				_lastDataPacketTicksUtc += 100000000;
+				_lastDataPacketTicksUtc += 10 * TimeSpan.TicksPerSecond;
 
 				// One filler packet for each silent second.
 				for( int i = 1; i <= 10; ++i ) {
